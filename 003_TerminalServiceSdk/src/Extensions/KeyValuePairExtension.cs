@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+
+namespace TerminalService.Sdk.Extensions;
+
+public static class KeyValuePairExtension
+{
+    public static void TryAdd<TKey, TValue>(this List<KeyValuePair<TKey, TValue>> keyValuePair, TKey key, TValue value)
+    {
+        if (key is null)
+            return;
+        
+        if (value is null)
+            return;
+
+        keyValuePair.Add(new KeyValuePair<TKey, TValue>(key, value));
+    }
+}

@@ -1,0 +1,6 @@
+namespace TerminalService.Sdk.Models.Devices;
+
+public class BaseDeviceData
+{
+            
+}

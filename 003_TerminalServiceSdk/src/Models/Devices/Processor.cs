@@ -1,0 +1,14 @@
+using TerminalService.Sdk.Attributes;
+
+namespace TerminalService.Sdk.Models.Devices;
+
+[Win32ValueAttribute("Processor")]
+public class Processor: BaseDeviceData
+{
+    public string Caption { get; set; }
+    public string DeviceID { get; set; }
+    public string Manufacturer { get; set; }
+    public string MaxClockSpeed { get; set; }
+    public string Name { get; set; }
+    public string SocketDesignation { get; set; }
+}
