@@ -2,7 +2,6 @@ using System;
 using Autofac;
 using Clients.General.HttpClient.Extensions;
 using TerminalService.Sdk.Interfaces;
-using TerminalService.Sdk.Models.Configurations;
 using TerminalService.Sdk.Services;
 
 namespace TerminalService.Sdk
