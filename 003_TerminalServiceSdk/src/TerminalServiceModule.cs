@@ -1,6 +1,7 @@
 using System;
 using Autofac;
 using Clients.General.HttpClient.Extensions;
+using TerminalService.Sdk.Clients;
 using TerminalService.Sdk.Interfaces;
 using TerminalService.Sdk.Services;
 
@@ -27,6 +28,8 @@ namespace TerminalService.Sdk
             builder.RegisterType<Services.TerminalService>().As<ITerminalService>().SingleInstance();
             builder.RegisterType<DeviceService>().As<IDeviceService>();
             builder.RegisterType<FileSystemService>().As<IFileSystemService>();
+            builder.RegisterType<TerminalClient>().As<ITerminalClient>();
+            builder.RegisterType<LocationClient>().As<ILocationClient>();
         }
     }
 }

@@ -27,7 +27,7 @@ namespace TerminalService.Sdk.RabbitMQ
         public IPubSub GetClient(Action<Configuration> configuration)
         {
             // Passing the parameters into Resolve overrides the registered configuration and
-            // logger for this client only.
+            // logger for this client and its serializer only.
             var configurationService = new TypedParameter(typeof(IConfigurationService), new ConfigurationService(configuration));
             var logger = new TypedParameter(typeof(ILogger), _scope.Resolve<ILogger>());
 
@@ -35,7 +35,9 @@ namespace TerminalService.Sdk.RabbitMQ
             // so the new configuration only takes effect on the first resolve.
             var bus = new TypedParameter(typeof(IBusRabbitMQ), _scope.Resolve<IBusRabbitMQ>(configurationService, logger));
 
-            return _scope.Resolve<IPubSub>(configurationService, bus, logger);
+            var serializer = new TypedParameter(typeof(ISerializerService), _scope.Resolve<ISerializerService>(configurationService, logger));
+
+            return _scope.Resolve<IPubSub>(configurationService, bus, serializer, logger);
         }
     }
 }

@@ -7,6 +7,7 @@ using Newtonsoft.Json;
 using Serilog;
 using TerminalService.Sdk.Enums;
 using TerminalService.Sdk.Models;
+using TerminalService.Sdk.RabbitMQ.Extension;
 using TerminalService.Sdk.RabbitMQ.Models;
 
 namespace TerminalService.Sdk.RabbitMQ
@@ -27,11 +28,20 @@ namespace TerminalService.Sdk.RabbitMQ
             return GetData<T>(data);
         }
 
+        /// <summary>
+        /// A string goes as it is, as GetData reads it. With UseCryptoMessage the bytes are
+        /// encrypted with the CryptoProperty key and IV.
+        /// </summary>
         public byte[] Serialize<T>(T data)
         {
-            var json = JsonConvert.SerializeObject(data);
-            return Encoding.UTF8.GetBytes(json);
+            var json = data as string ?? JsonConvert.SerializeObject(data);
+            var bytes = Encoding.UTF8.GetBytes(json);
+            return _configuration.UseCryptoMessage ? bytes.Encrypt(Key, Iv) : bytes;
         }
+
+        private byte[] Key => Encoding.UTF8.GetBytes(_configuration.CryptoProperty.Key);
+
+        private byte[] Iv => Encoding.UTF8.GetBytes(_configuration.CryptoProperty.Iv);
 
         public T GetData<T>(byte[] data)
         {
@@ -40,7 +50,10 @@ namespace TerminalService.Sdk.RabbitMQ
                 if (data == null || data.Length == 0)
                     throw new SerializationException("Не возможно преобразовать данные");
                 
-                var json = Encoding.UTF8.GetString(data);
+                // Decrypted data keeps the zero padding of its last block, which is dropped.
+                var json = _configuration.UseCryptoMessage
+                    ? Encoding.UTF8.GetString(data.Decrypt(Key, Iv)).TrimEnd('\0')
+                    : Encoding.UTF8.GetString(data);
 
                 if (typeof(T) == typeof(string))
                 {

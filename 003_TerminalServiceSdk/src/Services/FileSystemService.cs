@@ -149,9 +149,27 @@ namespace TerminalService.Sdk.Services
         }
         
 
+        /// <summary>
+        /// Clears the read-only flag of a file, or of a folder and what it holds. False when the
+        /// path is missing or the flag could not be cleared.
+        /// </summary>
         public bool DisableReadOnlyFlag(string path)
         {
-            return false;
+            try
+            {
+                if (FileExists(path))
+                    File.SetAttributes(path, File.GetAttributes(path) & ~FileAttributes.ReadOnly);
+                else if (DirectoryExists(path))
+                    Extensions.DirectoryHelper.ClearReadOnlyDeep(new DirectoryInfo(path));
+                else
+                    return false;
+                return true;
+            }
+            catch (Exception e)
+            {
+                _logger?.Error(e, e.Message);
+                return false;
+            }
         }
     }
 }

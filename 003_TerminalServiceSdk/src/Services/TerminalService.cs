@@ -81,10 +81,14 @@ namespace TerminalService.Sdk.Services
             _handledTasks = new List<System.Guid>();
 
             // This subscription also sees the initial null, so the log line is written once at
-            // construction.
+            // construction. The properties of a configuration's data reach the value subscribers
+            // as key/value pairs.
             _updateConfiguration.Subscribe(x =>
             {
                 _logger.Information($"[Debug] Была получена актуальная конфигурация и передана всем подписчикам.");
+                if (x?["data"] is JObject data)
+                    _updateConfigurationValue.OnNext(data.Properties()
+                        .Select(property => new KeyValuePair<string, object>(property.Name, property.Value.ToObject<object>())).ToList());
             });
         }
 
@@ -158,6 +162,8 @@ namespace TerminalService.Sdk.Services
                     TerminalTaskStatus.Success,
                     cancellationToken);
             });
+
+            RunInProcessTasks(connectData);
         }
 
         public void SubscribeUpdateConfiguration<TConfig>(Action<TConfig> update)

@@ -18,6 +18,6 @@ namespace TerminalService.Sdk.Models.Terminals
         public ComponentConfig? Config { get; set; }
 
         [JsonProperty("tasks")] 
-        public TerminalTask[] Tasks { get; set; } = Array.Empty<TerminalTask>();
+        public TerminalTask<object>[] Tasks { get; set; } = Array.Empty<TerminalTask<object>>();
     }
 }
