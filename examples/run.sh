@@ -4,10 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 port=${PORT:-5341}
-if ! rabbitmqctl -q status >/dev/null 2>&1; then
-  service rabbitmq-server start
-  for _ in $(seq 60); do rabbitmqctl -q status >/dev/null 2>&1 && break; sleep 2; done
-fi
+bash start-rabbitmq.sh
 dotnet build stubs/TerminalServer/TerminalServer.csproj -v q -nologo
 dotnet build examples/Example.csproj -v q -nologo
 mono stubs/TerminalServer/bin/Debug/net48/TerminalServer.exe port=$port location.city=Springfield location.country=Utopia location.lat=52.52 location.lon=13.4 &

@@ -6,6 +6,7 @@ using Clients.General.HttpClient.Models.Configurations;
 using Microsoft.Extensions.Caching.Memory;
 using Serilog;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Net.Http;
@@ -49,7 +50,7 @@ namespace Clients.General.HttpClient
             try
             {
                 using var message = new HttpRequestMessage(request.Method, GetUri(path));
-                foreach (var header in request.Headers ?? Enumerable.Empty<System.Collections.Generic.KeyValuePair<string, object>>())
+                foreach (var header in request.Headers ?? Enumerable.Empty<KeyValuePair<string, object>>())
                     message.Headers.TryAddWithoutValidation(header.Key, header.Value?.ToString());
                 if (request.ContentType == ContentType.Json)
                     message.Content = new StringContent(_serializeService.Serialize(request.Body), Encoding.UTF8, "application/json");
