@@ -63,11 +63,12 @@ namespace Tests.Terminal
         }
 
         /// <summary>
-        /// Publishes a message to the terminal's queue through the SDK's own bus client.
+        /// Publishes a text to the terminal's queue through the SDK's own bus client.
         /// </summary>
-        public void Publish(string method, object data) =>
-            Container.Resolve<RabbitMqFabric>().GetClient(Broker)
-                .Publish(p => p.RouteKey = $"{DeviceGuid}-{ComponentKey}", JsonConvert.SerializeObject(new { method, data }));
+        public void Publish(string body) =>
+            Container.Resolve<RabbitMqFabric>().GetClient(Broker).Publish(p => p.RouteKey = $"{DeviceGuid}-{ComponentKey}", body);
+
+        public void Publish(string method, object data) => Publish(JsonConvert.SerializeObject(new { method, data }));
 
         public static object NewTask(string method, object payload = null, DateTimeOffset? createdAt = null) => new
         {

@@ -101,8 +101,7 @@ namespace Tests.Terminal
             dynamic work = TerminalHost.NewTask("work", new Note { Text = "hi" });
             dynamic expired = TerminalHost.NewTask("work", new Note(), DateTimeOffset.UtcNow.AddHours(-2));
             dynamic failing = TerminalHost.NewTask("fail", new Note());
-            host.Container.Resolve<TerminalService.Sdk.RabbitMQ.RabbitMqFabric>().GetClient(TerminalHost.Broker)
-                .Publish(p => p.RouteKey = $"{host.DeviceGuid}-{TerminalHost.ComponentKey}", "not json");
+            host.Publish("not json");
             foreach (var message in new[] { work, work, expired, failing })
                 host.Publish("create_task", message);
 
