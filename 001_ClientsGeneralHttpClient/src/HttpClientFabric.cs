@@ -21,14 +21,14 @@ namespace Clients.General.HttpClient
         /// Create default instance of http client
         /// </summary>
         /// <returns><see cref="IGenericHttpClient"/></returns>
-        public IGenericHttpClient Client() => _lifetimeScope.Resolve<IGenericHttpClient>(GetParameters());
+        public IGenericHttpClient Client() => _lifetimeScope.BeginLifetimeScope().Resolve<IGenericHttpClient>(GetParameters());
 
         /// <summary>
         /// Create instance of http client with options
         /// </summary>
         /// <param name="options"><see cref="HttpClientOptions"/></param>
         /// <returns><see cref="IGenericHttpClient"/></returns>
-        public IGenericHttpClient Client(HttpClientOptions options) => _lifetimeScope.Resolve<IGenericHttpClient>(GetParameters(options));
+        public IGenericHttpClient Client(HttpClientOptions options) => _lifetimeScope.BeginLifetimeScope().Resolve<IGenericHttpClient>(GetParameters(options));
         /// <summary>
         /// With no options passed, falls back to the container's registered HttpClientOptions; if
         /// none resolves, null is passed on.

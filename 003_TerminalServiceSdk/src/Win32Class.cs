@@ -37,7 +37,7 @@ namespace TerminalService.Sdk
         {
             if (string.IsNullOrWhiteSpace(value))
             {
-                throw new ArgumentException($"incorrect value {value}", value);
+                throw new ArgumentException($"incorrect value {value}", nameof(value));
             }
             return new Win32Class(value);
         }

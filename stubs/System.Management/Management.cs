@@ -76,7 +76,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementClass
+    public class ManagementClass : IDisposable
     {
         private readonly string _className;
 
@@ -87,6 +87,10 @@ namespace System.Management
 
         public ManagementObjectCollection GetInstances() =>
             new ManagementObjectCollection(Win32Classes.Instances(_className).ConvertAll(properties => new ManagementObject(properties)));
+
+        public void Dispose()
+        {
+        }
     }
 
     public class ManagementException : Exception

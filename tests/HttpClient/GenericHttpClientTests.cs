@@ -68,6 +68,7 @@ namespace Tests.HttpClient
             builder.RegisterInstance(_log.Logger()).As<ILogger>();
             builder.AddHttpClientFabric(new HttpClientOptions { BaseUrl = "http://127.0.0.1:1/" });
             var fabric = builder.Build().Resolve<HttpClientFabric>();
+            Assert.False((await fabric.Client().ExecuteAsync<string>(r => r.Path = "/x")).IsSuccess);
             var withOptions = fabric.Client(new HttpClientOptions { BaseUrl = _server.Url, Timeout = TimeSpan.FromSeconds(5) });
             Assert.True((await withOptions.ExecuteAsync<string>(r => r.Path = "/x")).IsSuccess);
         }
@@ -204,6 +205,7 @@ namespace Tests.HttpClient
 
                 var failed = await client.GetAsync($"http://127.0.0.1:{TestHttpServer.FreePort()}/");
                 Assert.Equal(System.Net.HttpStatusCode.BadRequest, failed.StatusCode);
+                Assert.Contains("refused", await failed.Content.ReadAsStringAsync());
             }
         }
     }

@@ -5,6 +5,7 @@ using System.Text;
 using Autofac;
 using TerminalService.Sdk.Extensions;
 using TerminalService.Sdk.Interfaces;
+using TerminalService.Sdk.Services;
 using Xunit;
 
 namespace Tests.Terminal
@@ -32,9 +33,16 @@ namespace Tests.Terminal
 
             Assert.True(Files.WriteFile(file, new byte[] { 1, 2, 3, 4 }));
             Assert.Equal(new byte[] { 1, 2 }, Files.ReadByteArray(file, 2));
+            Assert.True(Files.WriteFile(file, Encoding.UTF8.GetBytes("ab")));
+            Assert.Equal("ab", ((FileSystemService)Files).ReadFile(file));
             Files.SaveFile(file, "text");
             Files.GetFileStream(file, out var stream);
             Assert.Equal("text", new StreamReader(stream, Encoding.UTF8).ReadToEnd());
+            using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+            {
+                Assert.Equal("text", ((FileSystemService)Files).ReadFile(file));
+                Assert.Equal(3, Files.ReadByteArray(file, 3).Length);
+            }
 
             Files.CreateFile(Path.Combine(folder, "empty.txt"));
             Files.CreateDirectory(Path.Combine(folder, "c"));
@@ -57,16 +65,21 @@ namespace Tests.Terminal
             DirectoryHelper.TryCreateDirectoryWithFullAccess(folder, _host.Log.Logger());
             var file = Path.Combine(folder, "file.txt");
             var inner = Path.Combine(_root, "inner.txt");
+            var deep = Path.Combine(folder, "a", "b", "deep.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(deep));
             File.WriteAllText(file, "x");
             File.WriteAllText(inner, "y");
+            File.WriteAllText(deep, "z");
             File.SetAttributes(file, FileAttributes.ReadOnly);
             File.SetAttributes(inner, FileAttributes.ReadOnly);
+            File.SetAttributes(deep, FileAttributes.ReadOnly);
             Assert.True(new FileInfo(file).IsReadOnly);
 
             Assert.True(Files.DisableReadOnlyFlag(inner));
             Assert.False(new FileInfo(inner).IsReadOnly);
             Assert.True(Files.DisableReadOnlyFlag(folder));
             Assert.False(new FileInfo(file).IsReadOnly);
+            Assert.False(new FileInfo(deep).IsReadOnly);
             Assert.False(Files.DisableReadOnlyFlag(Path.Combine(_root, "missing")));
         }
     }

@@ -16,6 +16,17 @@ namespace Tests.Terminal
             Assert.Same(current, result);
             Assert.Equal("new", current.Name);
             Assert.Equal(1, current.Volume);
+
+            Assert.Equal("new", new Settings().ApplyDiffValue(new { Name = "new" }).Name);
+            var limited = new Limited { Max = 5, Name = "old" }.ApplyDiffValue(new { Max = (int?)null, Name = "new" });
+            Assert.Null(limited.Max);
+            Assert.Equal("new", limited.Name);
+        }
+
+        private class Limited
+        {
+            public int? Max { get; set; }
+            public string Name { get; set; }
         }
 
         [Fact]

@@ -42,12 +42,12 @@ namespace Clients.General.HttpClient.Handlers
                 // Logs with the request template even though the send itself failed.
                 _logger?.Information(ex, _templateRequestString, request.ToString(), request.Content?.ReadAsStringAsync().Result);
 
-                // The exception is swallowed: callers receive a 400 whose body is the response log
-                // template, not a server reply.
+                // Callers receive a 400 whose body is the error of the failed send, not a server
+                // reply.
                 return new HttpResponseMessage
                 {
                     StatusCode = HttpStatusCode.BadRequest,
-                    Content = new StringContent(_templateResponseString, Encoding.UTF8, "application/json"),
+                    Content = new StringContent(ex.GetBaseException().Message, Encoding.UTF8, "text/plain"),
                     RequestMessage = request
                 };
             }

@@ -44,11 +44,11 @@ namespace TerminalService.Sdk.Extensions
                     object oValue = propertyInfo?.GetValue(config);
                     object nValue = propertyInfoNew.GetValue(newConfig);
                     // Both sides are boxed objects, so != compares references and is nearly always
-                    // true. The copy then only happens when the current value is not null, which
-                    // means a property that is null on config is never filled in.
-                    if (oValue != nValue && !Equals(oValue, safeValue))
+                    // true. A null new value is set as it is, since Convert.ChangeType can't turn
+                    // null into a value type such as int for int?.
+                    if (oValue != nValue)
                     {
-                        propertyInfo?.SetValue(config, Convert.ChangeType(nValue, type));
+                        propertyInfo?.SetValue(config, Equals(nValue, safeValue) ? safeValue : Convert.ChangeType(nValue, type));
                     }
                 }
 

@@ -80,13 +80,18 @@ namespace TerminalService.Sdk.RabbitMQ
 
             var exchange = GetExchangeName<T>(properties.Exchange?.Name);
 
-            ExchangeDeclare(properties.Exchange ??
-                            new ExchangeDeclareConfig(exchange, Enums.ExchangeType.topic, true, false));
+            // The channel is shared by every client of the bus and is not thread-safe, so it is
+            // used by one thread at a time.
+            lock (_client)
+            {
+                ExchangeDeclare(properties.Exchange ??
+                                new ExchangeDeclareConfig(exchange, Enums.ExchangeType.topic, true, false));
 
-            var basicProperties = GetProperties<T>(headers);
-            var bodyData = _serializerService.Serialize(message);
+                var basicProperties = GetProperties<T>(headers);
+                var bodyData = _serializerService.Serialize(message);
 
-            _client.BasicPublish(exchange, properties.RouteKey, basicProperties, bodyData);
+                _client.BasicPublish(exchange, properties.RouteKey, basicProperties, bodyData);
+            }
         }
 
         public async Task PublishAsync<T>(Action<PublishProperty> property, T message,

@@ -83,7 +83,8 @@ namespace TerminalService.Sdk.Services
             {
                 // Reports whether any Win32_Process instance can be listed. Any exception, such as
                 // denied access, gives false.
-                using var objectCollection = new ManagementClass(Win32Class.Process.Value).GetInstances() ??
+                using var managementClass = new ManagementClass(Win32Class.Process.Value);
+                using var objectCollection = managementClass.GetInstances() ??
                                              throw new NullReferenceException(
                                                  $"Management object from class [{Win32Class.Process.Value}] not found");
                 return objectCollection.Count > 0;

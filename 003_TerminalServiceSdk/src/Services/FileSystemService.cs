@@ -21,7 +21,7 @@ namespace TerminalService.Sdk.Services
         /// </summary>
         public byte[] ReadByteArray(string filePath, int byteCount)
         {
-            using var fileStream = File.Open(filePath, FileMode.Open);
+            using var fileStream = File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             using var reader = new BinaryReader(fileStream, Encoding.UTF8, false);
             return reader.ReadBytes(byteCount);
         }
@@ -64,23 +64,20 @@ namespace TerminalService.Sdk.Services
 
         public string ReadFile(string filePath)
         {
-            using var fileStream = File.Open(filePath, FileMode.Open);
-            using var reader = new BinaryReader(fileStream, Encoding.UTF8, false);
-            // Expects a length-prefixed string as written by BinaryWriter.Write(string). Plain
-            // text without that prefix is not read as-is.
-            return reader.ReadString();
+            using var fileStream = File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            using var reader = new StreamReader(fileStream, Encoding.UTF8);
+            // Reads the whole file as text, as SaveFile and WriteFile write it.
+            return reader.ReadToEnd();
         }
         
         public bool WriteFile(string filePath, byte[] data)
         {
             try
             {
-                // OpenOrCreate does not truncate, so writing fewer bytes than the file holds
-                // leaves the old tail in place.
-                using var fileStream = File.Open(filePath, FileMode.OpenOrCreate);
+                // Create truncates, so the file holds only the new bytes.
+                using var fileStream = File.Open(filePath, FileMode.Create);
                 using var writer = new BinaryWriter(fileStream, Encoding.UTF8, false);
-                // Writes the raw bytes with no length prefix, which matches ReadByteArray but not
-                // ReadFile.
+                // Writes the raw bytes with no length prefix, as ReadByteArray and ReadFile read them.
                 writer.Write(data);
                 return true;
             }
