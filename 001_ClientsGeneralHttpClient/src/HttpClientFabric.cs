@@ -21,7 +21,7 @@ namespace Clients.General.HttpClient
         /// Create default instance of http client
         /// </summary>
         /// <returns><see cref="IGenericHttpClient"/></returns>
-        public IGenericHttpClient Client() => _lifetimeScope.BeginLifetimeScope().Resolve<IGenericHttpClient>(GetParameters());
+        public IGenericHttpClient Client() => _lifetimeScope.Resolve<IGenericHttpClient>(GetParameters());
 
         /// <summary>
         /// Create instance of http client with options

@@ -27,8 +27,8 @@ namespace Clients.General.HttpClient.DI
                     NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore
                 })
                 .SingleInstance();
-            // The factory is a singleton holding the root scope; it resolves each client in a new
-            // scope of the root, so each gets the options of its own call.
+            // The factory is a singleton holding the root scope, so the default client lives as
+            // long as the container; a client with options of its own gets a new scope.
             builder
                 .Register(ctx => new HttpClientFabric(ctx.Resolve<ILifetimeScope>()))
                 .SingleInstance();
