@@ -124,17 +124,17 @@ namespace TerminalService.Sdk.RabbitMQ
 
             var consumer = new EventingBasicConsumer(_client);
 
-            consumer.Received += (sender, messageHandler) =>
+            consumer.Received += (sender, eventArgs) =>
             {
                 // The body is copied into an array before deserializing, because the delivery
                 // buffer is not kept after the handler returns.
-                var message = _serializerService.Deserialize<T>(messageHandler.Body.ToArray());
+                var message = _serializerService.Deserialize<T>(eventArgs.Body.ToArray());
 
                 _logger?.Debug(
-                    $"[{messageHandler.BasicProperties.MessageId}] Receive message: \r\nExchange: [{messageHandler.Exchange}]\r\nQueue: [{queue.QueueName}]\r\nRouteKey: [{messageHandler.RoutingKey}]\r\n" +
+                    $"[{eventArgs.BasicProperties.MessageId}] Receive message: \r\nExchange: [{eventArgs.Exchange}]\r\nQueue: [{queue.QueueName}]\r\nRouteKey: [{eventArgs.RoutingKey}]\r\n" +
                     $@"Body: {message}");
 
-                onMessage(new Message<T>(messageHandler.BasicProperties, message));
+                onMessage(new Message<T>(eventArgs.BasicProperties, message));
             };
 
             // Auto-ack: the broker drops a message once it is delivered, so a message whose

@@ -108,17 +108,17 @@ namespace TerminalService.Sdk.Services
         public async Task<ConnectDTO> ConnectAsync(CancellationToken cancellationToken = default)
         {
             // Attributes are collected before the connect call because they are sent with it.
-            var client = await _terminalClient
+            var connectData = await _terminalClient
                 .ConnectAsync(await GetAttributesAsync(), cancellationToken);
 
             // Set terminal info
-            TerminalInfoHelper.SetTerminalInfo(_appCache, client, _logger);
+            TerminalInfoHelper.SetTerminalInfo(_appCache, connectData, _logger);
 
             //Set new configuration
-            if (!string.IsNullOrWhiteSpace(client?.Config?.Key))
-                _updateConfiguration.OnNext(JToken.FromObject(client.Config));
+            if (!string.IsNullOrWhiteSpace(connectData?.Config?.Key))
+                _updateConfiguration.OnNext(JToken.FromObject(connectData.Config));
 
-            return client;
+            return connectData;
         }
 
         /// <summary>
@@ -133,7 +133,7 @@ namespace TerminalService.Sdk.Services
 
             // One queue per device and component pair, so components on the same device do not
             // consume each other's messages.
-            var queeuName = $"{_configuration.DeviceGuid}-{_configuration.ComponentKey}";
+            var queueName = $"{_configuration.DeviceGuid}-{_configuration.ComponentKey}";
 
             _messageBusClient = _rabbitMqFabric.GetClient(conf =>
             {
@@ -147,7 +147,7 @@ namespace TerminalService.Sdk.Services
 
             _messageBusClient.Subscribe<string>(sub =>
             {
-                sub.Queue = queeuName;
+                sub.Queue = queueName;
                 sub.Exclusive = false;
                 // Non-exclusive auto-delete queue: the broker removes it once the last consumer
                 // goes away.
@@ -366,7 +366,7 @@ namespace TerminalService.Sdk.Services
                 _taskEvents.OnNext(JsonConvert.SerializeObject(task));
         }
 
-        #endregion PRIVATE MEHODS
+        #endregion PRIVATE METHODS
 
         #region MQ
 
