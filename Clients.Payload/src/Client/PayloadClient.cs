@@ -88,9 +88,8 @@ namespace Clients.Payload.Client
                 var json = await response.Content.ReadAsStringAsync();
                 // The response is read with the save model's shape, and only its payload is
                 // returned.
-                var dynamicObject = JsonConvert.DeserializeObject<SetPayloadModel>(json);
-                var result = dynamicObject.Payload;
-                return result;
+                var savedPayload = JsonConvert.DeserializeObject<SetPayloadModel>(json);
+                return savedPayload.Payload;
             }
             catch (Exception ex)
             {

@@ -40,7 +40,6 @@ namespace TerminalService.Sdk.Extensions
                     // underlying type, for example int for int?.
                     Type type = Nullable.GetUnderlyingType(propertyInfoNew.PropertyType) ??
                                 propertyInfoNew.PropertyType;
-                    ValueType safeValue = null;
                     object oValue = propertyInfo?.GetValue(config);
                     object nValue = propertyInfoNew.GetValue(newConfig);
                     // Both sides are boxed objects, so != compares references and is nearly always
@@ -48,7 +47,7 @@ namespace TerminalService.Sdk.Extensions
                     // null into a value type such as int for int?.
                     if (oValue != nValue)
                     {
-                        propertyInfo?.SetValue(config, Equals(nValue, safeValue) ? safeValue : Convert.ChangeType(nValue, type));
+                        propertyInfo?.SetValue(config, nValue is null ? null : Convert.ChangeType(nValue, type));
                     }
                 }
 

@@ -60,8 +60,7 @@ namespace TerminalService.Sdk.RabbitMQ
                     return (T)Convert.ChangeType(json, typeof(string));
                 }
                 
-                var result = JsonConvert.DeserializeObject<T>(json);
-                return result;
+                return JsonConvert.DeserializeObject<T>(json);
             }
             catch (Exception ex)
             {

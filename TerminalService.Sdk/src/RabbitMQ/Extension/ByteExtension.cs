@@ -43,8 +43,7 @@ namespace TerminalService.Sdk.RabbitMQ.Extension
                     throw new SerializationException("Не возможно преобразовать данные");
                 
                 var json = Encoding.UTF8.GetString(data);
-                var result = JsonConvert.DeserializeObject<T>(json);
-                return result;
+                return JsonConvert.DeserializeObject<T>(json);
             }
             catch (Exception)
             {
