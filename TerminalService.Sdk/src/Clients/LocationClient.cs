@@ -69,7 +69,7 @@ namespace TerminalService.Sdk.Clients
                 }
                 catch (Exception e)
                 {
-                    _logger?.Error(e, "[{Client}] {ExceptionMessage}", nameof(TerminalClient), e.Message);
+                    _logger?.Error(e, "[{Client}] {ExceptionMessage}", nameof(LocationClient), e.Message);
                     // A failure expires almost at once, so the next call retries instead of
                     // holding on to the empty response.
                     context.AbsoluteExpirationRelativeToNow = TimeSpan.FromMilliseconds(1);

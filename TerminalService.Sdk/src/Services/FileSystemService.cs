@@ -37,7 +37,7 @@ namespace TerminalService.Sdk.Services
             catch (Exception e)
             {
                 // Logged at information level and then rethrown, so callers still see the failure.
-                _logger?.Information(e, "[DeviceService]: {Message}", e.Message);
+                _logger?.Information(e, "[FileSystemService]: {Message}", e.Message);
                 throw;
             }
         }
@@ -57,7 +57,7 @@ namespace TerminalService.Sdk.Services
             }
             catch (Exception e)
             {
-                _logger?.Information(e, "[DeviceService]: {Message}", e.Message);
+                _logger?.Information(e, "[FileSystemService]: {Message}", e.Message);
                 throw;
             }
         }
