@@ -4,7 +4,7 @@ namespace TerminalService.Sdk.Extensions;
 
 public static class KeyValuePairExtension
 {
-    public static void TryAdd<TKey, TValue>(this List<KeyValuePair<TKey, TValue>> keyValuePair, TKey key, TValue value)
+    public static void TryAdd<TKey, TValue>(this List<KeyValuePair<TKey, TValue>> keyValuePairs, TKey key, TValue value)
     {
         if (key is null)
             return;
@@ -12,6 +12,6 @@ public static class KeyValuePairExtension
         if (value is null)
             return;
 
-        keyValuePair.Add(new KeyValuePair<TKey, TValue>(key, value));
+        keyValuePairs.Add(new KeyValuePair<TKey, TValue>(key, value));
     }
 }
